@@ -12,7 +12,7 @@ namespace InfoContratos
 	/// </summary>
 	public static class DAL
 	{
-		private static string IPServer { get => "203.0.113.10"; }
+		private static string IPServer { get => Environment.GetEnvironmentVariable("INFOCONTRATOS_IPSERVER") ?? "203.0.113.10"; }
 
 		private static string Conexao { get => $"Server = {IPServer}; Database = InfoContratos; User Id = sqlserver; Password = <password>;"; }
 
