@@ -64,7 +64,7 @@ namespace SqlServer
 						{
 							case 0x12: PreLogin(w); break;
 							case 0x10: banco = Login(dados, w); break;
-							case 0x01: Executar(banco, Encoding.Unicode.GetString(dados, BitConverter.ToInt32(dados, 0), dados.Length - BitConverter.ToInt32(dados, 0)), new Dictionary<string, object>(), w); break;
+							case 0x01: Executar(banco, Encoding.Unicode.GetString(dados.AsSpan(BitConverter.ToInt32(dados, 0))), new Dictionary<string, object>(), w); break;
 							case 0x03: Rpc(banco, dados, w); break;
 							case 0x0E: Transacao(banco, dados, w); break;
 						}
